@@ -55,7 +55,9 @@ namespace LicznikMigawki
 
         public static T Create<T>(string clsid)
         {
-            return (T)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(clsid)));
+            // Poza Windows nie ma rejestru COM: bierze klasę tego programu o tym GUID.
+            Type t = Type.GetTypeFromCLSID(new Guid(clsid)) ?? Array.Find(typeof(Wpd).Assembly.GetTypes(), x => x.GUID == new Guid(clsid));
+            return (T)Activator.CreateInstance(t);
         }
         static IPortableDeviceValues NewValues()
         {
