@@ -186,10 +186,9 @@ namespace LicznikMigawki
                 try { Proc(w, "FA.Create", log); } catch (PtpError e) { log(e.Message + ", próbuję dalej"); }
                 try { Proc(w, "InitializeAdjustmentFunction", log); } catch (PtpError e) { log(e.Message + ", próbuję dalej"); }
 
-                var t = Proc(w, "GetTotalShootCount", log);
                 // The procedure's return value is kept as a fallback. The TotalShoot field from
-                // the XML, when present, replaces it.
-                TotalShoot = t;
+                // the XML, when present, replaces it; a rejected procedure still lets the XML be read.
+                try { TotalShoot = Proc(w, "GetTotalShootCount", log); } catch (PtpError e) { log(e.Message + ", próbuję dalej"); }
 
                 try
                 {
@@ -318,14 +317,14 @@ namespace LicznikMigawki
             {
                 byte[] dat;
                 uint r;
+                // The static results are reset before GetDeviceInfo, so that none of a previous
+                // camera's values remain if that read throws.
+                DeviceSerial = ""; DeviceModel = ""; Lost = false;
+                TotalShoot = null; ProcSerial = ""; MonValues = null; MonCount = null;
                 try
                 {
                     r = w.Read(GetDeviceInfo, out dat);
                     log("GetDeviceInfo: " + H(r) + ", " + (dat != null ? dat.Length : 0) + " B");
-                    // The static results are reset only after GetDeviceInfo returns. If that read
-                    // throws, the values from the previous camera remain.
-                    DeviceSerial = ""; DeviceModel = ""; Lost = false;
-                    TotalShoot = null; ProcSerial = ""; MonValues = null; MonCount = null;
 
                     var info = ParseDeviceInfo(dat);
                     if (info != null)

@@ -78,14 +78,14 @@ namespace LicznikMigawki
         }
 
         /// EventProc: nazwa procedury to ASCII do pierwszego zera danych. Procedury Mon ma tylko
-        /// aparat z pamięcią mon.*, procedury regulacji tylko ten z total.
+        /// aparat z pamięcią mon.*, procedury regulacji tylko ten z total; refuses odrzuca jedną.
         uint Proc(byte[] d, uint[] args, out uint[] resp)
         {
             int z = Array.IndexOf(d, (byte)0);
             string name = Encoding.ASCII.GetString(d, 0, z < 0 ? d.Length : z);
             resp = new uint[0];
             if (!(MonProcs.Contains(name) && keys.Keys.Any(k => k.StartsWith("mon.")))
-                && !(AdjustmentProcs.Contains(name) && Get("total") != null)) return 0x2002;
+                && !(AdjustmentProcs.Contains(name) && Get("total") != null) || name == Get("refuses")) return 0x2002;
             uint result = name == "GetTotalShootCount" ? uint.Parse(Get("total")) : 0;
             byte[] back = name == "MonReadAndGetData" ? Mon(BitConverter.ToUInt32(d, 46), BitConverter.ToUInt32(d, 66)) : new byte[0];
             if (args[args.Length - 1] == 1) { kept = back; resp = new[] { result, (uint)back.Length }; }

@@ -70,6 +70,8 @@ namespace LicznikMigawki.Tests
             string o = Run("id=a\nmaker=Canon Inc.\nmodel=Canon EOS M50\ntotal=15873\nprocserial=083052001122\n");
             Assert.Contains("Licznik migawki: 15873", o);
             Assert.Contains("Numer seryjny: 083052001122", o);
+            o = Run("id=a\nmaker=Canon Inc.\nmodel=Canon EOS M50\ntotal=15873\nrefuses=GetTotalShootCount\n");
+            Assert.Contains("Licznik migawki: 15873", o);
         }
 
         [Fact]
