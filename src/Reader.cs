@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -310,7 +309,7 @@ namespace LicznikMigawki
             return null;
         }
 
-        public static System.Collections.Generic.Dictionary<uint, byte[]> Run(CameraInfo cam, Action<string> log)
+        public static Dictionary<uint, byte[]> Run(CameraInfo cam, Action<string> log)
         {
             var props = new Dictionary<uint, byte[]>();
             using (var w = new Wpd(cam.Id))
