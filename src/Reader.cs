@@ -94,7 +94,7 @@ namespace LicznikMigawki
             {
                 uint len = BitConverter.ToUInt32(d, pos);
                 uint type = BitConverter.ToUInt32(d, pos + 4);
-                if (len < 8 || pos + (long)len > d.Length || (len == 8 && type == 0)) break;
+                if (len < 8 || pos + len > d.Length || (len == 8 && type == 0)) break;
                 // Zmiana wartości właściwości.
                 if (type == 0xC189 && len >= 12)
                 {
@@ -141,7 +141,7 @@ namespace LicznikMigawki
                     // The counter is taken as bytes 0 and 1 in the high positions, with the OR of
                     // bytes 2 to 9 in the low byte. For example, bytes 01 02 followed by 05 and
                     // zeros give 0x010205, which is 66053.
-                    uint c = (uint)a[0] << 16 | (uint)a[1] << 8; int u = 0; for (int j = 2; j < 10; j++) u |= a[j]; c |= (uint)u;
+                    uint c = (uint)a[0] << 16 | (uint)a[1] << 8; for (int j = 2; j < 10; j++) c |= a[j];
                     MonCount = c;
                     log("Licznik z 0x1015: " + MonCount);
                 }
@@ -266,8 +266,7 @@ namespace LicznikMigawki
             // fixed payload.
             BitConverter.GetBytes(addr).CopyTo(pay, 46);
             BitConverter.GetBytes(len).CopyTo(pay, 66);
-            var dat = ProcWithData(w, "MonReadAndGetData(0x" + addr.ToString("X4") + ", " + len + ")", pay, log);
-            return dat;
+            return ProcWithData(w, "MonReadAndGetData(0x" + addr.ToString("X4") + ", " + len + ")", pay, log);
         }
 
         static string H(uint v) { return "0x" + v.ToString("X4"); }
@@ -280,7 +279,7 @@ namespace LicznikMigawki
             // converted. For example, "0000000000001A2B" becomes "6699"; anything else yields an
             // empty string.
             if (s.Length < 16 || h.Length == 0 || h.Length > 8) return "";
-            try { uint v = Convert.ToUInt32(h, 16); return v.ToString(); } catch { return ""; }
+            try { return Convert.ToUInt32(h, 16).ToString(); } catch { return ""; }
         }
 
         static string[] ParseDeviceInfo(byte[] d)

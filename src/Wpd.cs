@@ -158,7 +158,7 @@ namespace LicznikMigawki
             {
                 // Never ask for more than what remains, so the final chunk shrinks to fit exactly
                 // the reported total.
-                uint want = (uint)Math.Min((ulong)step, total - (ulong)buf.Count);
+                uint want = (uint)Math.Min(step, total - (ulong)buf.Count);
                 var rd = Send(CMD_READ_DATA, p =>
                 {
                     // Kontekst, ilość, bufor tej samej wielkości - jak w COM-ie.
@@ -202,8 +202,7 @@ namespace LicznikMigawki
                 p.SetUnsignedIntegerValue(ref KTOWRITE, (uint)data.Length);
                 p.SetBufferValue(ref KDATA, data, (uint)data.Length);
             });
-            var e = Send(CMD_END, p => p.SetStringValue(ref KCONTEXT, ctx));
-            return Resp(e);
+            return Resp(Send(CMD_END, p => p.SetStringValue(ref KCONTEXT, ctx)));
         }
 
         /// <summary>
