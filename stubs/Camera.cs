@@ -52,7 +52,7 @@ namespace LicznikMigawki
                 case 0x9127:
                     string v = Get(args[0].ToString("X4"));
                     if (args[0].ToString("X4") == Get("drops")) Lost = true;
-                    else if (v != null) Event(args[0], args[0] == 0xD1AF ? Encoding.ASCII.GetBytes(v + "\0") : BitConverter.GetBytes(uint.Parse(v)));
+                    else if (v != null) Event(args[0], args[0] == Reader.SerialNumber ? Encoding.ASCII.GetBytes(v + "\0") : BitConverter.GetBytes(uint.Parse(v)));
                     return 0x2001;
                 case 0x9116:
                     back = events.Concat(new byte[] { 8, 0, 0, 0, 0, 0, 0, 0 }).ToArray();
